@@ -100,7 +100,7 @@ namespace Rendario.Applications.Perseus.StitchManager
 				sw.Start();
 				// Positions are recomputed and saved while holding the store's SyncObject, so
 				// other users of the same store never see a half-updated tile set.
-				StitchingDataStore data = dataStoreManager.GetStitchData(job.TileLayer, job.ProjectLocation, reoptimizeOnLoad: true);
+				StitchingDataStore data = dataStoreManager.GetStitchData(job.TileLayer, job.ProjectLocation, createIfNotPresent: true);
 				lock (data.SyncObject)
 				{
 					Reoptomize(job.TileLayer, data, tileSetPositionCalculatorFactory);
