@@ -62,6 +62,7 @@ namespace Rendario.Applications.Perseus.StitchManager.Metadata
                         var metadataFilePath = GetMetadataFilePath(imageLayer);
                         using (var stream = GetMetadataStream(metadataFilePath))
                         {
+                            stream.SetLength(0);
                             Serialize(stream, metadata);
                             return;
                         }
