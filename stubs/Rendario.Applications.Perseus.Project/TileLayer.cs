@@ -79,17 +79,17 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>
         /// Gets the tiles, indexed [column, row] and enumerated row by row.
         /// </summary>
-        public TileDataGrid Tiles { get; }
+        public TileDataGrid Tiles { get; private set; }
 
         /// <summary>
         /// Gets the number of rows of the grid.
         /// </summary>
-        public uint Rows { get; }
+        public uint Rows { get; private set; }
 
         /// <summary>
         /// Gets the number of columns of the grid.
         /// </summary>
-        public uint Columns { get; }
+        public uint Columns { get; private set; }
 
         /// <summary>
         /// Gets or sets the plane used for registration (negative when unset); raises ReferencePlaneChanged on change.
@@ -318,6 +318,43 @@ namespace Rendario.Applications.Perseus.Project
                 NewFilename = filename,
                 NewSubRect = System.Drawing.Rectangle.Empty
             });
+        }
+
+        /// <summary>
+        /// Grows the grid to columns x rows, adding the new columns on the left (else right) and the new rows
+        /// at the top (else bottom); each tile keeps its images and state in its shifted cell, as the host
+        /// does before it raises TileLayerResized.
+        /// </summary>
+        public void Resize(uint columns, uint rows, bool left, bool up)
+        {
+            TileDataGrid oldTiles = this.Tiles;
+            int columnShift = left ? (int)(columns - this.Columns) : 0;
+            int rowShift = up ? (int)(rows - this.Rows) : 0;
+            this.Columns = columns;
+            this.Rows = rows;
+            this.Tiles = new TileDataGrid(this, (int)columns, (int)rows);
+            foreach (TileData oldTile in oldTiles)
+            {
+                TileData tile = this.Tiles[oldTile.Column + columnShift, oldTile.Row + rowShift];
+                tile.Acquired = oldTile.Acquired;
+                tile.Queued = oldTile.Queued;
+                tile.InProgress = oldTile.InProgress;
+                tile.RegistrationDetails = oldTile.RegistrationDetails;
+                for (int channel = 0; channel < this.ChannelDefinitions.Count; channel++)
+                {
+                    for (int plane = this.FirstPlaneIndex; plane < this.FirstPlaneIndex + this.Planes; plane++)
+                    {
+                        for (int timeFrame = 0; timeFrame < this.TimeFrames; timeFrame++)
+                        {
+                            string filename = oldTile.GetImageFilename(channel, plane, timeFrame);
+                            if (filename != null)
+                            {
+                                tile.SetImageFilename(channel, plane, timeFrame, filename);
+                            }
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>

@@ -142,31 +142,7 @@ namespace Rendario.Applications.Perseus.Project
     /// <summary>
     /// Tells that a resize of a tile layer's grid has finished.
     /// </summary>
-    public class TileLayerResizeEventArgs : EventArgs
+    public class TileLayerResizeEventArgs : TileLayerResizedEventArgs
     {
-        /// <summary>
-        /// Gets or sets the resized layer.
-        /// </summary>
-        public TileLayer TileLayer { get; set; }
-
-        /// <summary>
-        /// Gets or sets whether columns were added or removed on the left.
-        /// </summary>
-        public bool Left { get; set; }
-
-        /// <summary>
-        /// Gets or sets whether rows were added or removed at the top.
-        /// </summary>
-        public bool Up { get; set; }
-
-        /// <summary>
-        /// Gets or sets the number of rows before the resize.
-        /// </summary>
-        public uint OldRows { get; set; }
-
-        /// <summary>
-        /// Gets or sets the number of columns before the resize.
-        /// </summary>
-        public uint OldColumns { get; set; }
     }
 }

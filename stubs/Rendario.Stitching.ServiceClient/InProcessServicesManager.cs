@@ -14,6 +14,11 @@ namespace Rendario.Stitching.ServiceClient
         public string LastArguments { get; private set; }
 
         /// <summary>
+        /// The last service started, or null.
+        /// </summary>
+        public InProcessStitchingService LastService { get; private set; }
+
+        /// <summary>
         /// The image that a service of this manager last stitched successfully, or null.
         /// </summary>
         public StitchedImage LastStitchedImage { get; internal set; }
@@ -24,7 +29,8 @@ namespace Rendario.Stitching.ServiceClient
         public IStitchingServiceConnection CreateRendarioService(RendarioService service, string cmdArguments)
         {
             this.LastArguments = cmdArguments;
-            return new InProcessStitchingService(this, cmdArguments);
+            this.LastService = new InProcessStitchingService(this, cmdArguments);
+            return this.LastService;
         }
     }
 }
