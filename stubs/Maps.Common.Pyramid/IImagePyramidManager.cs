@@ -35,11 +35,6 @@ namespace Maps.Common.Pyramid
         /// The physical size of the whole image.
         /// </summary>
         public PyramidSize PhysicalSize { get; set; }
-
-        /// <summary>
-        /// The image files the pyramid was made from.
-        /// </summary>
-        public string[] SourceFiles { get; set; }
     }
 
     /// <summary>

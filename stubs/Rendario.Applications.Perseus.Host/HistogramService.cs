@@ -16,14 +16,6 @@ namespace Rendario.Applications.Perseus.Host
         private readonly ConcurrentDictionary<Guid, ChannelHistogram> histograms = new ConcurrentDictionary<Guid, ChannelHistogram>();
 
         /// <summary>
-        /// The histograms by channel Guid.
-        /// </summary>
-        public IReadOnlyDictionary<Guid, ChannelHistogram> Histograms
-        {
-            get { return this.histograms; }
-        }
-
-        /// <summary>
         /// Returns the channel's histogram, creating an 8-bit one when missing.
         /// </summary>
         public ChannelHistogram GetOrCreateHistogram(Guid channelGuid)

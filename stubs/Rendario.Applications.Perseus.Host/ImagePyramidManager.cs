@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using Maps.Common.Pyramid;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Common.Quantities;
@@ -25,14 +23,6 @@ namespace Rendario.Applications.Perseus.Host
         public ImagePyramidManager(InProcessServicesManager servicesManager)
         {
             this.servicesManager = servicesManager;
-        }
-
-        /// <summary>
-        /// The imported pyramids by layer Guid.
-        /// </summary>
-        public IReadOnlyDictionary<Guid, ImagePyramid> Pyramids
-        {
-            get { return this.pyramids; }
         }
 
         /// <summary>
@@ -58,7 +48,6 @@ namespace Rendario.Applications.Perseus.Host
             var pyramid = new ImagePyramid
             {
                 PhysicalSize = new PyramidSize { Width = new Length(image.PhysicalWidth), Height = new Length(image.PhysicalHeight) },
-                SourceFiles = image.TargetFilenames.ToArray(),
             };
 
             for (int channel = 0; channel < image.ChannelCount; channel++)
@@ -71,17 +60,11 @@ namespace Rendario.Applications.Perseus.Host
         }
 
         /// <summary>
-        /// Forgets the layer's pyramid and, when asked, deletes the image files it was made from.
+        /// Forgets the layer's pyramid.
         /// </summary>
         public void ClearPyramid(Guid layerGuid, bool deleteFiles)
         {
-            if (this.pyramids.TryRemove(layerGuid, out ImagePyramid pyramid) && deleteFiles)
-            {
-                foreach (string file in pyramid.SourceFiles)
-                {
-                    File.Delete(file);
-                }
-            }
+            this.pyramids.TryRemove(layerGuid, out _);
         }
     }
 }
