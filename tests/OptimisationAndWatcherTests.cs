@@ -143,7 +143,7 @@ namespace StitchManager.Tests
                 // Holding the store's lock keeps the registrations queued until the watcher has counted them.
                 lock (this.Store(fixture, layer, true).SyncObject)
                 {
-                    this.QueueAll(fixture, layer);
+                    fixture.QueueAll(layer);
                     watcher.Start();
                     fixture.WaitUntil(() => !progress.IsEmpty);
 
@@ -172,7 +172,7 @@ namespace StitchManager.Tests
                 JobTask task;
                 lock (this.Store(fixture, layer, true).SyncObject)
                 {
-                    this.QueueAll(fixture, layer);
+                    fixture.QueueAll(layer);
                     task = this.TaskOf(fixture, layer);
                     Assert.Equal("Tile registration", task.DisplayName);
                     Assert.Equal((JobState.Active, 0d), (task.State, task.Progress));
@@ -196,7 +196,7 @@ namespace StitchManager.Tests
                 fixture.Host.AcquireTile(layer, 1, 0);
                 layer.Tiles[2, 0].Queued = true;
 
-                this.QueueAll(fixture, layer);
+                fixture.QueueAll(layer);
                 JobTask task = this.TaskOf(fixture, layer);
                 fixture.WaitUntil(() => !fixture.StitchManager.IsBusy() && task.Progress == 2d / 3 && task.CurrentActivityDescription == "Processing tile (1,0)...");
 
@@ -219,7 +219,7 @@ namespace StitchManager.Tests
                 ProcessingJobDirector director = fixture.Host.ProcessingJobDirector;
                 lock (this.Store(fixture, layer, true).SyncObject)
                 {
-                    this.QueueAll(fixture, layer);
+                    fixture.QueueAll(layer);
                     MapsServices.GetService<IRegistrationService>().QueueRegistrationTiles(layer, fixture.Host.Settings.StitchingPreset, 0);
                     fixture.WaitUntil(() => director.IsLayerInRunningJob<IRegistrationJob>(layer.Guid));
                 }
@@ -261,14 +261,6 @@ namespace StitchManager.Tests
         {
             var keys = new[] { new TileKey(row, column), new TileKey(otherRow, otherColumn) };
             return store.Registrations.Single(r => keys.Contains(r.ReferenceTile) && keys.Contains(r.Tile));
-        }
-
-        private void QueueAll(PluginFixture fixture, TileLayer layer)
-        {
-            foreach (TileData tile in layer.Tiles.Where(t => t.Acquired))
-            {
-                fixture.StitchManager.RegisterTile(tile, fixture.Project.FileSystemLocation, 0, fixture.Host.Settings.StitchingPreset);
-            }
         }
 
         private bool EndsInTime(Action wait)

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Maps.Common.Services;
 using Rendario.Applications.Perseus.Host;
@@ -54,15 +55,22 @@ namespace StitchManager.Tests
         }
 
         /// <summary>
+        /// Queues every acquired tile of the layer for registration.
+        /// </summary>
+        public void QueueAll(TileLayer layer)
+        {
+            foreach (TileData tile in layer.Tiles.Where(t => t.Acquired))
+            {
+                this.StitchManager.RegisterTile(tile, this.Project.FileSystemLocation, layer.ReferenceChannelIndex, this.Host.Settings.StitchingPreset);
+            }
+        }
+
+        /// <summary>
         /// Queues every acquired tile of the layer for registration and waits for the work to end.
         /// </summary>
         public void RegisterAll(TileLayer layer)
         {
-            foreach (TileData tile in layer.Tiles)
-            {
-                this.StitchManager.RegisterTile(tile, this.Project.FileSystemLocation, layer.ReferenceChannelIndex, this.Host.Settings.StitchingPreset);
-            }
-
+            this.QueueAll(layer);
             this.WaitUntil(() => !this.StitchManager.IsBusy() && !this.Host.LayerLockService.IsLocked(layer.Guid));
         }
 

@@ -119,10 +119,7 @@ namespace StitchManager.Tests
                         File.Delete(this.TileImage(fixture, layer, 0));
                     }
 
-                    foreach (TileData tile in layer.Tiles)
-                    {
-                        fixture.StitchManager.RegisterTile(tile, location, 0, fixture.Host.Settings.StitchingPreset);
-                    }
+                    fixture.QueueAll(layer);
 
                     fixture.StitchManager.CurrentActivityDescriptionChanged += (s, e) =>
                     {
