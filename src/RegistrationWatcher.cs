@@ -93,11 +93,11 @@ namespace Rendario.Applications.Perseus.StitchManager
                         this.remainingJobs++;
                     }
                 });
-            }
-            // Finishing when no jobs remain ends RunInternal, even right at start.
-            if (this.remainingJobs == 0)
-            {
-                this.finishEvent.Set();
+                // Finishing when no jobs remain ends RunInternal, even right at start.
+                if (this.remainingJobs == 0)
+                {
+                    this.finishEvent.Set();
+                }
             }
         }
         private void UpdateProgress()
@@ -105,17 +105,20 @@ namespace Rendario.Applications.Perseus.StitchManager
             float p;
             // This covers an allJobs of zero, which avoids division by zero. For example, 3
             // remaining of 12 gives 75.
-            if (this.remainingJobs >= this.allJobs)
+            lock (this.syncLock)
             {
-                p = 0f;
-            }
-            else if (this.remainingJobs == 0)
-            {
-                p = 100f;
-            }
-            else
-            {
-                p = 100f - (100f * this.remainingJobs / this.allJobs);
+                if (this.remainingJobs >= this.allJobs)
+                {
+                    p = 0f;
+                }
+                else if (this.remainingJobs == 0)
+                {
+                    p = 100f;
+                }
+                else
+                {
+                    p = 100f - (100f * this.remainingJobs / this.allJobs);
+                }
             }
             this.OnProgressChanged(p);
         }
@@ -128,7 +131,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                 // The count is refreshed before allJobs is raised, so the newly queued job is
                 // included in both.
                 UpdateNumJobs();
-                this.allJobs++;
+                Interlocked.Increment(ref this.allJobs);
                 UpdateProgress();
             }
         }
@@ -150,7 +153,7 @@ namespace Rendario.Applications.Perseus.StitchManager
             if (e.Data.TileLayer.Guid == this.tileLayerGuid)
             {
                 this.UpdateNumJobs();
-                this.allJobs++;
+                Interlocked.Increment(ref this.allJobs);
                 this.UpdateProgress();
             }
         }

@@ -557,17 +557,20 @@ namespace Rendario.Applications.Perseus.StitchManager
                 }
             }
 
-            // CHANGE IN LOCK STATE — if we should lock
-            if (shouldBeLocked && !keys.ContainsKey(tileLayer.Guid))
+            lock (this.keys)
             {
-                this.keys.Add(tileLayer.Guid, this.layerLockService[tileLayer.Guid].WaitForLock(TimeSpan.FromSeconds(5), LayerPermission.Write));
-            }
-            // If we should not be locked
-            else if (!shouldBeLocked && this.keys.ContainsKey(tileLayer.Guid))
-            {
-                // if this condition is true, we are not waiting on locks, just dispose
-                this.keys[tileLayer.Guid].Dispose();
-                this.keys.Remove(tileLayer.Guid);
+                // CHANGE IN LOCK STATE — if we should lock
+                if (shouldBeLocked && !keys.ContainsKey(tileLayer.Guid))
+                {
+                    this.keys.Add(tileLayer.Guid, this.layerLockService[tileLayer.Guid].WaitForLock(TimeSpan.FromSeconds(5), LayerPermission.Write));
+                }
+                // If we should not be locked
+                else if (!shouldBeLocked && this.keys.ContainsKey(tileLayer.Guid))
+                {
+                    // if this condition is true, we are not waiting on locks, just dispose
+                    this.keys[tileLayer.Guid].Dispose();
+                    this.keys.Remove(tileLayer.Guid);
+                }
             }
 
             // Otherwise, no state change
@@ -749,7 +752,7 @@ namespace Rendario.Applications.Perseus.StitchManager
             {
                 throw new Exception("TileLayer is not prepared for stitching. Reference plane has not been set.");
             }
-            else if (parameters.WaitForRegistration && this.tileRegistrar.IsReady())
+            else if (parameters.WaitForRegistration && this.tileRegistrar != null && this.tileRegistrar.IsReady())
             {
                 this.WaitForRegistration(registrationLayer);
             }
@@ -2142,15 +2145,15 @@ namespace Rendario.Applications.Perseus.StitchManager
                                     if (candidates.Count > 0)
                                     {
                                         // The line through tile1 and tile2 is A·x + B·y + C = 0.
-                                        // The value below is a signed distance, so only candidates
-                                        // on the side where it is positive can become tile3.
+                                        // The value below is a signed distance, so its size is
+                                        // compared, and a candidate on either side can become tile3.
                                         float lineA = tile2.Position.Y - tile1.Position.Y;
                                         float lineB = tile1.Position.X - tile2.Position.X;
                                         float lineC = -(lineA * tile1.Position.X + lineB * tile1.Position.Y);
                                         float maxLineDistance = 0f;
                                         foreach (var candidate in candidates)
                                         {
-                                            float lineDistance = lineA * candidate.Position.X + lineB * candidate.Position.Y + lineC;
+                                            float lineDistance = Math.Abs(lineA * candidate.Position.X + lineB * candidate.Position.Y + lineC);
                                             if (lineDistance > maxLineDistance)
                                             {
                                                 maxLineDistance = lineDistance;
@@ -2203,7 +2206,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                                         // The same rotation used for the stitched origin is
                                         // applied about that origin, so image points and stage
                                         // points share one frame.
-                                        rotateMatrix.RotateAt(results.Rotation.GetValue(AngleUnit.Degrees), (double)results.Origin.X, (double)results.Origin.Y);
+                                        rotateMatrix.RotateAt(results.Rotation?.GetValue(AngleUnit.Degrees) ?? 0.0, (double)results.Origin.X, (double)results.Origin.Y);
 
                                         p1 = rotateMatrix.Transform(p1);
                                         p2 = rotateMatrix.Transform(p2);
@@ -2259,7 +2262,7 @@ namespace Rendario.Applications.Perseus.StitchManager
 
                                             // Callibrate the points to their actual locations in the image layer...
                                             var rotateMatrix = new Media.Matrix();
-                                            rotateMatrix.RotateAt(results.Rotation.GetValue(AngleUnit.Degrees), (double)results.Origin.X, (double)results.Origin.Y);
+                                            rotateMatrix.RotateAt(results.Rotation?.GetValue(AngleUnit.Degrees) ?? 0.0, (double)results.Origin.X, (double)results.Origin.Y);
 
                                             p1 = rotateMatrix.Transform(p1);
                                             p2 = rotateMatrix.Transform(p2);

@@ -15,7 +15,7 @@ namespace Rendario.Applications.Perseus.StitchManager
 		static StitchManagerWatcher instance;
 		/// <summary>
 		/// Keyed by layer; these collections are touched from event handlers and background tasks
-		/// without locking.
+		/// under a lock on registrationTasks.
 		/// </summary>
 		private Dictionary<TileLayer, IJobTask> registrationTasks = new Dictionary<TileLayer, IJobTask>();
 		private List<TileLayer> layersWithFinishedRegistration = new List<TileLayer>();
@@ -60,11 +60,14 @@ namespace Rendario.Applications.Perseus.StitchManager
 		{
 			if (e.LastJob != null && e.LastJob is IAcquisitionJob job)
 			{
-				foreach (TileLayer tileLayer in registrationTasks.Keys)
+				lock (registrationTasks)
 				{
-					if (job.Contains(tileLayer.Guid))
+					foreach (TileLayer tileLayer in registrationTasks.Keys)
 					{
-						Task.Factory.StartNew(() => FinishRegistrationTask(tileLayer));
+						if (job.Contains(tileLayer.Guid))
+						{
+							Task.Factory.StartNew(() => FinishRegistrationTask(tileLayer));
+						}
 					}
 				}
 			}
@@ -92,28 +95,31 @@ namespace Rendario.Applications.Perseus.StitchManager
 
 		void FinishRegistrationTask(TileLayer tileLayer)
 		{
-			registrationTasks.TryGetValue(tileLayer, out IJobTask task);
-
-			if (task != null)
+			lock (registrationTasks)
 			{
-				// While the layer is still acquiring, completion waits for director state changes
-				// instead of finishing now.
-				if (!IsLayerBeingAcquired(tileLayer))
+				registrationTasks.TryGetValue(tileLayer, out IJobTask task);
+
+				if (task != null)
 				{
-					// do simple cleanup
-					if (GetJobCount(tileLayer) == 0)
+					// While the layer is still acquiring, completion waits for director state changes
+					// instead of finishing now.
+					if (!IsLayerBeingAcquired(tileLayer))
 					{
-						SetJobTaskToFinished(task);
+						// do simple cleanup
+						if (GetJobCount(tileLayer) == 0)
+						{
+							SetJobTaskToFinished(task);
+						}
 					}
-				}
-				else
-				{
-					if (!layersWithFinishedRegistration.Contains(tileLayer))
+					else
 					{
-						layersWithFinishedRegistration.Add(tileLayer);
-						// One subscription is added per waiting layer and one removed per finished
-						// layer, keeping the handler count matched.
-						jobDirector.StateChanged += UpdateTasksState;
+						if (!layersWithFinishedRegistration.Contains(tileLayer))
+						{
+							layersWithFinishedRegistration.Add(tileLayer);
+							// One subscription is added per waiting layer and one removed per finished
+							// layer, keeping the handler count matched.
+							jobDirector.StateChanged += UpdateTasksState;
+						}
 					}
 				}
 			}
@@ -121,15 +127,18 @@ namespace Rendario.Applications.Perseus.StitchManager
 
 		void UpdateTasksState(object sender, System.EventArgs eventArgs)
 		{
-			foreach (TileLayer tileLayer in layersWithFinishedRegistration.ToList())
+			lock (registrationTasks)
 			{
-				registrationTasks.TryGetValue(tileLayer, out IJobTask task);
-
-				if (task != null && GetJobCount(tileLayer) == 0)
+				foreach (TileLayer tileLayer in layersWithFinishedRegistration.ToList())
 				{
-					SetJobTaskToFinished(task);
-					layersWithFinishedRegistration.Remove(tileLayer);
-					jobDirector.StateChanged -= UpdateTasksState;
+					registrationTasks.TryGetValue(tileLayer, out IJobTask task);
+
+					if (task != null && GetJobCount(tileLayer) == 0)
+					{
+						SetJobTaskToFinished(task);
+						layersWithFinishedRegistration.Remove(tileLayer);
+						jobDirector.StateChanged -= UpdateTasksState;
+					}
 				}
 			}
 		}
@@ -141,8 +150,8 @@ namespace Rendario.Applications.Perseus.StitchManager
 		private int GetJobCount(TileLayer tileLayer)
 		{
 			int jobCount = 0;
-			registrar.EnumerateJobs(job => { if (job.TileLayer == tileLayer) jobCount++; });
-			optomizer.EnumerateJobs(job => { if (job.TileLayer == tileLayer) jobCount++; });
+			registrar?.EnumerateJobs(job => { if (job.TileLayer == tileLayer) jobCount++; });
+			optomizer?.EnumerateJobs(job => { if (job.TileLayer == tileLayer) jobCount++; });
 			return jobCount;
 		}
 
@@ -159,15 +168,19 @@ namespace Rendario.Applications.Perseus.StitchManager
 		/// </summary>
 		void UpdateRegistrationTask(TileLayer tileLayer, TileData tileData)
 		{
-			registrationTasks.TryGetValue(tileLayer, out IJobTask task);
-
-			if (task == null)
+			IJobTask task;
+			lock (registrationTasks)
 			{
-				task = jobTaskService.CreateTask();
-				registrationTasks.Add(tileLayer, task);
-				task.DisplayName = "Tile registration";
-				task.CurrentActivityDescription = "";
-				jobTaskService.AddBackgroundLayerTask(Adapters.CreateAdapter(tileLayer), task);
+				registrationTasks.TryGetValue(tileLayer, out task);
+
+				if (task == null)
+				{
+					task = jobTaskService.CreateTask();
+					registrationTasks.Add(tileLayer, task);
+					task.DisplayName = "Tile registration";
+					task.CurrentActivityDescription = "";
+					jobTaskService.AddBackgroundLayerTask(Adapters.CreateAdapter(tileLayer), task);
+				}
 			}
 
 			uint tilesSpecified = 0;
@@ -203,9 +216,8 @@ namespace Rendario.Applications.Perseus.StitchManager
 			}
 
 			// Example: 3 registered and 1 not gives 0.75. With no acquired or queued tiles the
-			// ratio is 0/0, which is NaN.
-			task.Progress = (double)tilesRegistered / (tilesRegistered + tilesNotRegistered);
-			// A NaN progress is not below 1, so it marks the task Completed.
+			// progress is 0, so the task stays active.
+			task.Progress = tilesRegistered + tilesNotRegistered == 0 ? 0 : (double)tilesRegistered / (tilesRegistered + tilesNotRegistered);
 			task.State = task.Progress < 1 ? JobState.Active : JobState.Completed;
 			if (tileData != null)
 			{

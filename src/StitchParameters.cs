@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Rendario.Applications.Perseus.Project;
 
@@ -31,7 +32,8 @@ namespace Rendario.Applications.Perseus.StitchManager
 
         /// <summary>
         /// Builds " -key" per entry, adding " \"value\"" when the value is non-null, with inner
-        /// quotes escaped as \". Order follows dictionary enumeration.
+        /// quotes escaped as \" and the backslashes before a quote or at the end doubled. Order
+        /// follows dictionary enumeration.
         /// </summary>
         public string CmdArguments
         {
@@ -42,7 +44,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                 {
                     sb.Append(" -" + keyPair.Key);
                     if (keyPair.Value != null)
-                        sb.Append(" \"" + keyPair.Value.Replace("\"", "\\\"") + "\"");
+                        sb.Append(" \"" + Regex.Replace(Regex.Replace(keyPair.Value, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"");
                 }
                 return sb.ToString();
             }

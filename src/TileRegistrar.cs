@@ -258,6 +258,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                     {
                         if (!pinged)
                         {
+                            this.stitchingService.Channel.Abort();
                             this.stitchingService = this.stitchingServiceFactory(new StitchParameters(), this.mapsServicesManager);
                         }
                     }
@@ -338,6 +339,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                 this.stitchingService.Channel.Closing -= onServiceUnusable;
                 this.stitchingService.Channel.Faulted -= onServiceUnusable;
                 this.stitchingService.RegistrationCompleted -= onRegistrationCompleted;
+                unusableEvent.Dispose();
 
                 // A null result means the wait ended through unusableEvent rather than through
                 // completion.

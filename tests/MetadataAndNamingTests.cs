@@ -152,7 +152,7 @@ namespace StitchManager.Tests
         }
 
         [Fact]
-        public void TheServiceIsCreatedThroughTheServicesManagerWithEachValueQuotedAndItsQuotesEscaped()
+        public void TheServiceIsCreatedThroughTheServicesManagerWithEachValueQuotedAndItsQuotesAndTrailingBackslashesEscaped()
         {
             using (var fixture = new PluginFixture())
             {
@@ -160,10 +160,11 @@ namespace StitchManager.Tests
                 parameters.Parameters["log"] = "C:\\Logs \"main\"";
                 parameters.Parameters["verbose"] = null;
                 parameters.Parameters["preset"] = "Fluorescence";
+                parameters.Parameters["output"] = "C:\\Out\\";
 
                 IStitchingServiceProxy service = StitchingService.CreateService(parameters, fixture.Host.ServicesManager);
 
-                Assert.Equal(" -log \"C:\\Logs \\\"main\\\"\" -verbose -preset \"Fluorescence\"", fixture.Host.ServicesManager.LastArguments);
+                Assert.Equal(" -log \"C:\\Logs \\\"main\\\"\" -verbose -preset \"Fluorescence\" -output \"C:\\Out\\\\\"", fixture.Host.ServicesManager.LastArguments);
                 Assert.Equal(CommunicationState.Opened, service.Channel.State);
             }
         }

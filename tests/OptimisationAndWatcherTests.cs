@@ -211,6 +211,37 @@ namespace StitchManager.Tests
         }
 
         [Fact]
+        public void WithRegistrationDisabledTheWatcherCompletesAnOptimisationTaskAfterTheAcquisitionAndStitchDoesNotWait()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                var manager = new Rendario.Applications.Perseus.StitchManager.StitchManager(fixture.Host, fixture.Host.Settings, registrationEnabled: false);
+                manager.Initialize();
+                try
+                {
+                    TileLayer layer = fixture.AddAcquiredLayer(2, 1);
+                    fixture.Host.AcquisitionJobDirector.StartJob(new AcquisitionJob(layer.Guid));
+                    fixture.Project.QueuedTileOptomizations.Enqueue(new OptomizeJob(fixture.Project.FileSystemLocation, layer));
+                    manager.CurrentProjectChanged(null, fixture.Project);
+                    JobTask task = this.TaskOf(fixture, layer);
+                    fixture.WaitUntil(() => !manager.IsBusy() && task.CurrentActivityDescription == "Optimization...");
+                    Assert.Equal(JobState.Active, task.State);
+
+                    fixture.Host.AcquisitionJobDirector.FinishJob();
+                    fixture.WaitUntil(() => task.State == JobState.Completed);
+
+                    var parameters = new StitchingParameters { TileLayer = layer, WaitForRegistration = true, ProjectLocation = fixture.Project.FileSystemLocation };
+                    var error = Assert.Throws<Exception>(() => manager.Stitch(parameters));
+                    Assert.Equal("TileLayer is not prepared for stitching. Some acquired tiles have not been registered yet.", error.Message);
+                }
+                finally
+                {
+                    manager.Dispose();
+                }
+            }
+        }
+
+        [Fact]
         public void RegistrationJobHoldsTheLayerUntilItsQueuedJobsHaveRun()
         {
             using (var fixture = new PluginFixture())

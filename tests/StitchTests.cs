@@ -200,6 +200,24 @@ namespace StitchManager.Tests
             }
         }
 
+        [Fact]
+        public void StitchOfALayerWithoutRotationIsAlignedAsUnrotatedByThreeOrTwoTiles()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                TileLayer layer = fixture.AddAcquiredLayer(3, 2);
+                layer.LayerRotation = null;
+                fixture.RegisterAll(layer);
+
+                Assert.Null(this.StitchAndWait(fixture, this.Parameters(fixture, layer, ImageFormat.Tiff, "All.tif", true)).Error);
+                StitchingParameters parameters = this.Parameters(fixture, layer, ImageFormat.Tiff, "Row.tif", true);
+                parameters.TileLayerSelection = new TileLayerSelection { MinRow = 1, MaxRow = 1, MinColumn = 1, MaxColumn = 2 };
+                Assert.Null(this.StitchAndWait(fixture, parameters).Error);
+
+                Assert.All(fixture.Project.AllLayers<ImagePyramidLayer>(false), this.AssertAlignedToIdentity);
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
